@@ -53,10 +53,10 @@ namespace FolderPwner.Tests {
             Assert.True(wh.running);
 
             File.WriteAllText(Path.Combine(dir, "a.txt"), "");
-            Assert.True(WaitFor(() => File.Exists(created)));
+            Assert.True(WaitFor(() => File.Exists(created) && File.ReadAllText(created) != ""));
             File.WriteAllText(Path.Combine(dir, "b.dat"), "");
             File.Delete(Path.Combine(dir, "a.txt"));
-            Assert.True(WaitFor(() => File.Exists(deleted)));
+            Assert.True(WaitFor(() => File.Exists(deleted) && File.ReadAllText(deleted) != ""));
             Assert.Single(File.ReadAllLines(created));
             Assert.Single(File.ReadAllLines(deleted));
         }
