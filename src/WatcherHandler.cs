@@ -56,15 +56,19 @@ namespace FolderPwner {
                                         hook.Attributes["type"].Value,
                                         true)) {
                                 case WatcherChangeTypes.Created:
+                                    watcher.Created -= new FileSystemEventHandler(handleHook);
                                     watcher.Created += new FileSystemEventHandler(handleHook);       
                                     break;
                                 case WatcherChangeTypes.Changed:
+                                    watcher.Changed -= new FileSystemEventHandler(handleHook);
                                     watcher.Changed += new FileSystemEventHandler(handleHook);
                                     break;
                                 case WatcherChangeTypes.Deleted:
+                                    watcher.Deleted -= new FileSystemEventHandler(handleHook);
                                     watcher.Deleted += new FileSystemEventHandler(handleHook);
                                     break;
                                 case WatcherChangeTypes.Renamed:
+                                    watcher.Renamed -= new RenamedEventHandler(handleHook);
                                     watcher.Renamed += new RenamedEventHandler(handleHook);
                                     break;
                                 // A combined type value is accepted but subscribes to nothing, yet
@@ -109,9 +113,9 @@ namespace FolderPwner {
                 XmlNode path = node.SelectSingleNode("path");
                 if (path != null) {
                     string canonicalPath = path.InnerText;
-                    // The configured path must match exactly apart from case, so a trailing
-                    // separator in the config never matches.
-                    if (e.FullPath.Equals(canonicalPath + Path.DirectorySeparatorChar + e.Name, StringComparison.OrdinalIgnoreCase)) {
+                    // The configured path must match exactly apart from case; a trailing
+                    // separator in the config is allowed.
+                    if (e.FullPath.Equals(Path.Combine(canonicalPath, e.Name), StringComparison.OrdinalIgnoreCase)) {
                         bool validFilter = true;
                         XmlNode exts = node.SelectSingleNode("filter");
                         if (exts != null) {

@@ -45,19 +45,24 @@ namespace FolderPwner.Tests {
 
         [Fact]
         public void HooksRunForMatchingFilesOfTheirOwnChangeType() {
-            string created = Path.Combine(dir, "created.mark"), deleted = Path.Combine(dir, "deleted.mark");
-            WatcherHandler wh = Start("<config><watcher><path>" + dir + "</path><filter>*.txt</filter>"
+            string created = Path.Combine(dir, "created.mark"), again = Path.Combine(dir, "again.mark");
+            string deleted = Path.Combine(dir, "deleted.mark");
+            Func<string, bool> marked = file => File.Exists(file) && File.ReadAllText(file) != "";
+            // A trailing separator on the path, and two hooks of one type that run once each.
+            WatcherHandler wh = Start("<config><watcher><path>" + dir + Path.DirectorySeparatorChar + "</path><filter>*.txt</filter>"
                 + "<hook type=\"Created\"><system>echo x >> " + created + "</system></hook>"
+                + "<hook type=\"Created\"><system>echo x >> " + again + "</system></hook>"
                 + "<hook type=\"Deleted\"><system>echo x >> " + deleted + "</system></hook></watcher>"
                 + "<watcher><path>" + Path.Combine(dir, "missing") + "</path></watcher></config>");
             Assert.True(wh.running);
 
             File.WriteAllText(Path.Combine(dir, "a.txt"), "");
-            Assert.True(WaitFor(() => File.Exists(created) && File.ReadAllText(created) != ""));
+            Assert.True(WaitFor(() => marked(created) && marked(again)));
             File.WriteAllText(Path.Combine(dir, "b.dat"), "");
             File.Delete(Path.Combine(dir, "a.txt"));
-            Assert.True(WaitFor(() => File.Exists(deleted) && File.ReadAllText(deleted) != ""));
+            Assert.True(WaitFor(() => marked(deleted)));
             Assert.Single(File.ReadAllLines(created));
+            Assert.Single(File.ReadAllLines(again));
             Assert.Single(File.ReadAllLines(deleted));
         }
 
