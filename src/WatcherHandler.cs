@@ -43,7 +43,13 @@ namespace FolderPwner {
 
                 bool hasHooks = false;
                 if (path != null && hooks.Count > 0) {
-                    watcher.Path = path.InnerText;
+                    try {
+                        watcher.Path = path.InnerText;
+                    } catch {
+                        MessageBox.Show(path.InnerText + " is not a valid directory.");
+                        running = false;
+                        continue;
+                    }
                     if (exts != null)
                         watcher.Filter = exts.InnerText;
 

@@ -86,6 +86,10 @@ namespace FolderPwner.Tests {
             Assert.False(Start("<config><watcher><path>" + dir + "</path><hook type=\"Bogus\"/></watcher></config>").running);
             Assert.True(box.Result);
 
+            box = CloseBox();
+            Assert.False(Start("<config><watcher><path>" + Path.Combine(dir, "missing") + "</path><hook type=\"Created\"/></watcher></config>").running);
+            Assert.True(box.Result);
+
             string oldPath = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", dir);
             try {
