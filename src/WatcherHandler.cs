@@ -15,7 +15,7 @@ namespace FolderPwner {
     /// </summary>
     public class WatcherHandler {
         private XmlDocument config;
-        public bool running = true;
+        public volatile bool running = true;
 
         private List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
 
@@ -162,6 +162,7 @@ namespace FolderPwner {
                                                     Process proc = new Process();
                                                     proc.StartInfo = psi;
                                                     proc.Start();
+                                                    proc.Dispose();
                                                     break;
                                             }
                                         } catch {
