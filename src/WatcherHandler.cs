@@ -77,10 +77,6 @@ namespace FolderPwner {
                                     watcher.Renamed -= new RenamedEventHandler(handleHook);
                                     watcher.Renamed += new RenamedEventHandler(handleHook);
                                     break;
-                                // A combined type value is accepted but subscribes to nothing, yet
-                                // still counts as a hook.
-                                case WatcherChangeTypes.Created | WatcherChangeTypes.Deleted:
-                                    break;
                             }
                             // Any hook that parses, even one matched by no case, makes the watcher
                             // start.
