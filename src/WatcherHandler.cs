@@ -114,17 +114,15 @@ namespace FolderPwner {
             foreach (XmlNode node in config.DocumentElement.SelectNodes("watcher")) {
                 XmlNode path = node.SelectSingleNode("path");
                 if (path != null) {
-                    string canonicalPath = path.InnerText;
                     // The configured path must match exactly apart from case; a trailing
                     // separator in the config is allowed.
-                    if (e.FullPath.Equals(Path.Combine(canonicalPath, e.Name), StringComparison.OrdinalIgnoreCase)) {
+                    if (e.FullPath.Equals(Path.Combine(path.InnerText, e.Name), StringComparison.OrdinalIgnoreCase)) {
                         bool validFilter = true;
                         XmlNode exts = node.SelectSingleNode("filter");
                         if (exts != null) {
-                            string include = exts.InnerText;
                             // Turns the wildcard filter into an anchored regex: "*.txt" becomes
                             // "^.*\.txt$".
-                            Regex stringReg = new Regex("^" + Regex.Escape(include).Replace("\\*", ".*").Replace("\\?", ".") + "$",
+                            Regex stringReg = new Regex("^" + Regex.Escape(exts.InnerText).Replace("\\*", ".*").Replace("\\?", ".") + "$",
                                 RegexOptions.IgnoreCase);
 
                             if (!stringReg.IsMatch(e.Name)) {
