@@ -134,11 +134,11 @@ namespace FolderPwner {
                             foreach (XmlNode hook in node.SelectNodes("hook")) {
                                 // Re-parsed per event; a hook with an invalid type throws here
                                 // with no catch.
-                                WatcherChangeTypes attr = (WatcherChangeTypes)Enum.Parse(
+                                WatcherChangeTypes hookType = (WatcherChangeTypes)Enum.Parse(
                                         typeof(WatcherChangeTypes),
                                         hook.Attributes["type"].Value,
                                         true);
-                                if (e.ChangeType == attr) {
+                                if (e.ChangeType == hookType) {
                                     //Handle commands
                                     foreach (XmlNode execute in hook.ChildNodes) {
                                         try {
